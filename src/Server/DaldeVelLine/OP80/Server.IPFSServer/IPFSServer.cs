@@ -1,0 +1,7 @@
+namespace Server
+{
+    public enum states
+    {
+        init, canceled, databaseReady, databaseReadyWithExceptions, fault, filesUpdated
+    }
+}

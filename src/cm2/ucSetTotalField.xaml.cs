@@ -1,0 +1,73 @@
+using PLCComm.DataPort;
+using dct;
+using dmslib;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows;
+
+namespace cm
+{
+    public partial class ucSetTotalField : UserControl {
+        MainData mainData = null;
+        DataReaderPort dataReaderPort = null;
+        ChannelListType channel = null;
+        private DataExportOptionsType dataFormatOptions = null;
+        private ChannelConfig channelConfig = null;
+
+        public ucSetTotalField(MainData mainData, DataReaderPort dataReaderPort, ChannelListType channel, ChannelConfig channelConfig) {
+            this.mainData = mainData;
+            dataFormatOptions = new DataExportOptionsType(mainData, DataExportOptionsType.SettingsType.Programs);
+            this.dataReaderPort = dataReaderPort;
+            this.channel = channel;
+            this.channelConfig = channelConfig;
+            InitializeComponent();
+            tbChannelName.Text = channel.nameTranslated;
+            dataReaderPort.dataReceived += new DataReaderPort.DataReceived(dataReaderPort_dataReceived);
+            dataReaderPort.dataRepeated += new DataReaderPort.DataRepeated(dataReaderPort_dataRepeated);
+        }
+
+        private void dataReaderPort_dataReceived(DataReaderPort port, double[] data) {
+            for (int i = 0; i < dataReaderPort.dataReaderChannelList.channelListDAS.Count; i++) {
+                if (dataReaderPort.dataReaderChannelList.channelListDAS[i] == channel) {
+                    if (i < data.Length) {
+                        this.Dispatcher.Invoke(() => {
+                            lblCurrentValue.Content = ConvertDouble.ToDouble(data[i], dataFormatOptions.DigitsPrograms);
+                        });
+                    }
+                }
+            }
+        }
+        private void dataReaderPort_dataRepeated(DataReaderPort port, double[] data) {
+            for (int i = 0; i < dataReaderPort.dataReaderChannelList.channelListDAS.Count; i++) {
+                if (dataReaderPort.dataReaderChannelList.channelListDAS[i] == channel) {
+                    if (i < data.Length) {
+                        this.Dispatcher.Invoke(() => {
+                            lblCurrentValue.Content = ConvertDouble.ToDouble(data[i], dataFormatOptions.DigitsPrograms);
+                        });
+                    }
+                }
+            }
+        }
+
+        private bool CheckData() {
+            double newValue;
+            if (ConvertDouble.TryConvertToDouble(tbNewValue.Text, out newValue)) {
+                tbNewValue.Foreground = Brushes.Black;
+                return true;
+            }
+            else {
+                tbNewValue.Foreground = Brushes.Red;
+                return false;
+            }
+        }
+
+        private void btnSave_Click(object sender, RoutedEventArgs e) {
+            if (CheckData()) {
+                double newValue;
+                if (ConvertDouble.TryConvertToDouble(tbNewValue.Text, out newValue)) {
+                    dataReaderPort.SetTotal(channel.name, newValue);
+                }
+            }
+        }
+    }
+}
