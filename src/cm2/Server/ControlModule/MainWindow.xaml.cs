@@ -2214,7 +2214,7 @@ namespace Server
       });
     }
 
-    private void ShowDbSpace(dmsCloudServiceClient.Messages.Responses.DatabaseInfoResponse dbInfo, bool activateWindow)
+    private void ShowDbSpace(DmsCloudServiceClient.Messages.Responses.DatabaseInfoResponse dbInfo, bool activateWindow)
     {
     }
 
