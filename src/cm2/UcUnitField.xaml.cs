@@ -671,6 +671,7 @@ namespace cm
                 cbConnect.IsChecked = true;
                 unit.isSelected = true;
             }
+            selectionChanged(dataPort);
         }
 
         private void cbConnect_Click(object sender, RoutedEventArgs e)

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 
 namespace dmslib
 {
@@ -20,7 +21,7 @@ namespace dmslib
     }
 
     /// <summary>
-    /// How values are shown.
+    /// How values are shown: the DMS's data-export options, read from its config folder.
     /// </summary>
     public class DataExportOptionsType
     {
@@ -29,8 +30,15 @@ namespace dmslib
         /// <summary>Decimals of the values shown in the programs.</summary>
         public int DigitsPrograms = 3;
 
+        public DataExportOptionsType()
+        {
+        }
+
         public DataExportOptionsType(MainData mainData, SettingsType settingsType)
         {
+            var options = Serialization.DeserializeObject<DataExportOptionsType>(Path.Combine(mainData.mainDirectoryPath, mainData.configFolder, Globals.dataExportOptionsFileName));
+            if (options != null)
+                DigitsPrograms = options.DigitsPrograms;
         }
     }
 }

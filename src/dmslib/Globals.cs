@@ -6,6 +6,7 @@ namespace dmslib
         public static string dmsSettingsFileName = "DmsSettings.xml";
         public static string dmhSettings = "DmhSettings.xml";
         public static string dmsCloudSettings = "DmsCloudSettings.xml";
+        public static string dataExportOptionsFileName = "DataExportOptions.xml";
         public static string serverConfigFileName = "CurrentSettings.xml";
     }
 

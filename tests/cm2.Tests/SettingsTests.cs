@@ -50,6 +50,20 @@ namespace cm2.Tests
         }
 
         [Fact]
+        public void DataExportOptionsFileGivesTheProgramsDecimalsAndAMissingOneGives3()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, Globals.configFolder));
+            File.WriteAllText(Path.Combine(dir, Globals.configFolder, Globals.dataExportOptionsFileName),
+                "<DataExportOptionsType><DigitsPrograms>1</DigitsPrograms></DataExportOptionsType>");
+
+            var options = new DataExportOptionsType(new MainData { mainDirectoryPath = dir }, DataExportOptionsType.SettingsType.Programs);
+            var missing = new DataExportOptionsType(new MainData { mainDirectoryPath = Path.Combine(dir, "none") }, DataExportOptionsType.SettingsType.Programs);
+
+            Assert.Equal(1, options.DigitsPrograms);
+            Assert.Equal(3, missing.DigitsPrograms);
+        }
+
+        [Fact]
         public void ConvertDoubleTakesCommaAndPointAndRefusesText()
         {
             Assert.True(ConvertDouble.TryConvertToDouble("12,5", out double comma));
