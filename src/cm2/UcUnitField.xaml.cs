@@ -567,6 +567,8 @@ namespace cm
                     cbItem.Height = 30;
                     cbItem.Content = item;
                     cbConnection.Items.Add(cbItem);
+                    if (item == selectedCbItemContent)
+                        cbConnection.SelectedItem = cbItem;
 
                     // if is not port taken by this unit, check if port is available and active.
                     if (item != selectedCbItemContent)

@@ -19,6 +19,7 @@ namespace cm
         }
 
         private double barSize;
+        private Thread thread1 = null;
         private double greenBarSize = 0;
         public double GreenBarSize { get => greenBarSize; set => greenBarSize = value; }
 
@@ -64,12 +65,13 @@ namespace cm
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
+            if (thread1 != null) return;
             step = 1;
 
             barSize = this.Width;
-            Thread thread1 = new Thread(new ThreadStart(() =>
+            thread1 = new Thread(new ThreadStart(() =>
             {
-                while (true)
+                while (thread1 == Thread.CurrentThread)
                 {
                     if (runAnimation) animation();
                     if (greenBarSize > barSize) greenBarSize = barSize;
@@ -81,6 +83,11 @@ namespace cm
             }));
             thread1.IsBackground = true;
             thread1.Start();
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            thread1 = null;
         }
 
     }

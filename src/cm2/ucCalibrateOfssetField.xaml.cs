@@ -21,8 +21,14 @@ namespace cm
             this.channel = channel;
             InitializeComponent();
             tbChannelName.Text = channel.nameTranslated;
-            dataReaderPort.dataReceived += new DataReaderPort.DataReceived(dataReaderPort_dataReceived);
-            dataReaderPort.dataRepeated += new DataReaderPort.DataRepeated(dataReaderPort_dataRepeated);
+            Loaded += (s, e) => {
+                dataReaderPort.dataReceived += new DataReaderPort.DataReceived(dataReaderPort_dataReceived);
+                dataReaderPort.dataRepeated += new DataReaderPort.DataRepeated(dataReaderPort_dataRepeated);
+            };
+            Unloaded += (s, e) => {
+                dataReaderPort.dataReceived -= dataReaderPort_dataReceived;
+                dataReaderPort.dataRepeated -= dataReaderPort_dataRepeated;
+            };
         }
 
         private void dataReaderPort_dataReceived(DataReaderPort port, double[] data) {

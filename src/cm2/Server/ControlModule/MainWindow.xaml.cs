@@ -46,6 +46,7 @@ namespace Server
     private List<dmslib.DB.RecordBufferType> dataList = new List<dmslib.DB.RecordBufferType>(MAX_QUERIES_COUNT);
     private List<dmslib.DB.RecordBufferType> dataListToSend = new List<dmslib.DB.RecordBufferType>(100);
     private bool serverError = false;
+    private bool transferThreadRunning = false;
     private PerformanceCounter perfCounter1 = null;
     private PerformanceCounter perfCounter2 = null;
     double cpuUsage = 0;
@@ -824,16 +825,16 @@ namespace Server
         eventType.SenderUID = port.unit.uid;
         eventType.IsReadOnly = true;
         // limited save of eventsAndDiagMessagges
-        if(!EventLogger.CheckIfEventExists(eventType, eventsAndDiagMessagges))
+        lock (eventsAndDiagMessagges)
         {
-          lock (eventsAndDiagMessagges)
+          if(!EventLogger.CheckIfEventExists(eventType, eventsAndDiagMessagges))
           {
             eventsAndDiagMessagges.Add(eventType);
             if(eventsAndDiagMessagges.Count >= 1100)
             {
               var delitems = 100;
               eventsAndDiagMessagges.RemoveRange(0, delitems);
-              savedEventId -= delitems;
+              savedEventId = Math.Max(0, savedEventId - delitems);
             }
           }
         }
@@ -1025,15 +1026,18 @@ namespace Server
           tcMainTab.IsEnabled = false;
         });
         var connectingUnits = new List<UnitListType>();
-        foreach (ucUnitField unitField in lvReaders.Items)
+        this.Dispatcher.Invoke(() =>
         {
-          if (unitField.unit.isSelected)
+          foreach (ucUnitField unitField in lvReaders.Items)
           {
-            UnitList.Connections connectionType = UnitList.GetConnection(unitField.unit.connectionType);
-            if (connectionType == UnitList.Connections.CPCOM)
-              connectingUnits.Add(unitField.unit);
+            if (unitField.unit.isSelected)
+            {
+              UnitList.Connections connectionType = UnitList.GetConnection(unitField.unit.connectionType);
+              if (connectionType == UnitList.Connections.CPCOM)
+                connectingUnits.Add(unitField.unit);
+            }
           }
-        }
+        });
         int timeout = timeoutSec;
         while (connectingUnits.Exists(x => (string.IsNullOrWhiteSpace(x.uid) && timeout > 0)))
         {
@@ -1146,8 +1150,11 @@ namespace Server
     {
       if (btnStop.Opacity != 1)
         return;
-      eventsAndDiagMessagges.Clear();
-      savedEventId = 0;
+      lock (eventsAndDiagMessagges)
+      {
+        eventsAndDiagMessagges.Clear();
+        savedEventId = 0;
+      }
       colConnect.Visibility = Visibility.Visible;
       cbShowOffline2.Visibility = Visibility.Visible;
       cbShowOffline2.IsChecked = false;
@@ -1444,7 +1451,8 @@ namespace Server
       {
         //RECORDING JUST PAUSED - WRITE REMAINING DATA TO BUFFER
         if (workstate == WorkStates.pauzed && previousWorkstate == WorkStates.runningJob)
-          AddDataToDataList(timeNow, true);
+          lock (dataList)
+            AddDataToDataList(timeNow, true);
         percentage = 0;
       }
       //DATA TRANSFER ERROR
@@ -1641,6 +1649,12 @@ namespace Server
 
     private void DataTransferManager()
     {
+      lock (dataListToSend)
+      {
+        if (transferThreadRunning)
+          return;
+        transferThreadRunning = true;
+      }
       System.Threading.Thread _thread = new Thread(TransferDataToDatabase);
       _thread.IsBackground = true;
       _thread.Start();
@@ -1652,7 +1666,7 @@ namespace Server
       while (true)
       {
         string message = "";
-        if (workstate == WorkStates.runningJob || workstate == WorkStates.pauzed || dataList.Count > 0)
+        if (workstate == WorkStates.runningJob || workstate == WorkStates.pauzed || dataList.Count > 0 || dataListToSend.Count > 0)
         {
           if (dataListToSend.Count < 100)
           {
@@ -1741,8 +1755,14 @@ namespace Server
             }
           }
         }
-        if (workstate == WorkStates.workFinished)
-          return;
+        lock (dataListToSend)
+        {
+          if (workstate == WorkStates.workFinished && dataList.Count == 0 && dataListToSend.Count == 0)
+          {
+            transferThreadRunning = false;
+            return;
+          }
+        }
         Thread.Sleep(100);
       }
     }
@@ -1854,10 +1874,10 @@ namespace Server
         var newJobName = jn.ShowWindow();
         if (!string.IsNullOrWhiteSpace(newJobName))
         {
-          jobName = newJobName;
           DB dB = new DB(mainData);
           if (dB.UpdateJobListTable(jobIdentifier, newJobName))
           {
+            jobName = newJobName;
             tbJobName.Text = newJobName.ToString();
             this.Title = dictionary.Translate("WindowTitleCM") + " " + newJobName;
             NamedPipe_SendToDMS(Constants.NP_IDANDJOBNAME + jobIdentifier + jobName);
