@@ -77,6 +77,7 @@ namespace dmslib
         private LngDictionary dictionary;
         private readonly object dataLock = new object();
         private volatile int run = 0;
+        private Thread reader = null;
         private double[] lastValues = null;
         private uint lastFrameId;
         private bool newFrame = false;
@@ -105,7 +106,9 @@ namespace dmslib
                 return;
             dataPortState = DataPortStates.Started;
             int thisRun = ++run;
-            new Thread(() => Run(thisRun)) { IsBackground = true }.Start();
+            Thread previous = reader;
+            reader = new Thread(() => { previous?.Join(); Run(thisRun); }) { IsBackground = true };
+            reader.Start();
         }
 
         /// <summary>

@@ -48,11 +48,15 @@ namespace dmslib
         }
 
         /// <summary>
-        /// Sorts by id, numerically where both ids are numbers.
+        /// Sorts by id: numbers first, numerically, then the other ids, ordinally.
         /// </summary>
         public void SortByID(List<UnitListType> unitList)
         {
-            unitList.Sort((a, b) => int.TryParse(a.id, out int x) && int.TryParse(b.id, out int y) ? x.CompareTo(y) : string.CompareOrdinal(a.id, b.id));
+            unitList.Sort((a, b) =>
+            {
+                bool aIsNumber = int.TryParse(a.id, out int x), bIsNumber = int.TryParse(b.id, out int y);
+                return aIsNumber && bIsNumber ? x.CompareTo(y) : aIsNumber != bIsNumber ? bIsNumber.CompareTo(aIsNumber) : string.CompareOrdinal(a.id, b.id);
+            });
         }
 
         /// <summary>
